@@ -426,7 +426,7 @@ namespace ChartroomAtSea
             return Item(id) is ChartDr || Item(id) is ChartNavigatorFix;
         }
 
-        public void Select(string id, bool additive)
+        public void Select(string id, bool additive = false)
         {
             // A plain select replaces the selection; an additive one toggles: an id already
             // present is removed, otherwise appended and so becomes primary. A null id with
@@ -2323,14 +2323,14 @@ namespace ChartroomAtSea
                 var id = SimpleJson.Str(node, "id", null);
                 // Track points need a latitude, longitude and id not used by any earlier item.
                 if (!lat.HasValue || !lon.HasValue || string.IsNullOrEmpty(id) || !ids.Add(id)) continue;
-                // Loaded track points are locked unless the file says otherwise, their longitude
+                // Loaded track points are unlocked unless the file says so, as Json writes, their longitude
                 // allows ±360, and unknown keys go to Extra.
                 var point = new ChartTrackPoint
                 {
                     Id = id,
                     Lat = Clamp(lat.Value, -90, 90),
                     Lon = Clamp(lon.Value, -360, 360),
-                    Locked = SimpleJson.Bool(node, "locked") ?? true,
+                    Locked = SimpleJson.Bool(node, "locked") ?? false,
                     Day = Text(node, "day", 30),
                     Time = Text(node, "time", 30),
                     T = SimpleJson.Num(node, "t"),

@@ -940,7 +940,15 @@ namespace ChartroomAtSea
                 chart.Recording["climate"] = found.Climate;
                 changed = true;
             }
-            if (found.Keys != null) { chart.RecorderKeys = found.Keys; changed = true; }
+            if (found.Keys != null)
+            {
+                // The recording's "keys" object is what is saved and read back as RecorderKeys.
+                chart.RecorderKeys = found.Keys;
+                var keys = new Dictionary<string, object>();
+                foreach (var pair in found.Keys) keys[pair.Key] = pair.Value;
+                (chart.Recording ??= new Dictionary<string, object>())["keys"] = keys;
+                changed = true;
+            }
             if (found.Undone.Count > 0)
             {
                 // Marks un-placed since an earlier read: drop the copies already adopted.
