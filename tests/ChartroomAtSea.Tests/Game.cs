@@ -83,11 +83,25 @@ namespace ChartroomAtSea.Tests
             DragSheet(a.x, a.y, b.x, b.y, button);
         }
 
-        /// <summary>Clicks the element the chart shows for an action, as the player would.</summary>
+        static SheetElement Find(string action) => SheetLayout.Build(Chart, Ui).LastOrDefault(e => e.Action == action);
+
+        /// <summary>
+        /// Clicks the element the chart shows for an action, as the player would, scrolling the
+        /// inspector with the wheel when the element lies beyond its visible part.
+        /// </summary>
         public static void Act(string action)
         {
-            var element = SheetLayout.Build(Chart, Ui).LastOrDefault(e => e.Action == action);
-            Assert.True(element != null, "no element for " + action);
+            var element = Find(action);
+            if (element == null && Chart.LeftOpen)
+            {
+                var area = SheetLayout.InspectorArea(Ui);
+                var at = Host.SheetToScreen(area.CenterX, area.CenterY);
+                Host.Mouse(at.x, at.y);
+                for (int i = 0; i < 30 && Ui.InspectorScroll > 0; i++) Host.Wheel(1);
+                for (int i = 0; i < 30 && (element = Find(action)) == null; i++) Host.Wheel(-1);
+            }
+            Assert.True(element != null, "no element for " + action + " among " +
+                string.Join(" ", SheetLayout.Build(Chart, Ui).Select(e => e.Action).Where(a => a != null)));
             ClickSheet(element.Rect.CenterX, element.Rect.CenterY);
         }
 
