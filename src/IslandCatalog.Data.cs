@@ -60,11 +60,11 @@ namespace ChartroomAtSea
             Add("alankh/mirage_mountain", "Mirage Mountain", "Al'Ankh", 3, 8, 36.2, shapes: new[] { Land(0.3, 0.7) });
             Add("alankh/saffron", "Saffron", "Al'Ankh", 4, 13.4, 35.6, shapes: new[] { Land(0.22), Town(0.05, 0) });
             Add("alankh/eleann_island", "Eleann Island", "Al'Ankh", 5, 7, 32, shapes: new[] { Land(0.28, 1.5) });
-            Add("aestrin/fort_aestrin", "Fort Aestrin", "Aestrin", 20, 26, 44, shapes: new[] { Land(0.5, 1.1), Town(0.1, 0.1) });
+            Add("aestrin/fort_aestrin", "Fort Aestrin", "Aestrin", 20, 23, 44, shapes: new[] { Land(0.5, 1.1), Town(0.1, 0.1) });
             Add("chronos/chronos", "Chronos", "Chronos", 25, 15, 27, shapes: new[] { Land(0.35), Town(0, 0.05) });
             Add("secret/hidden_reef", "Hidden Reef", "Al'Ankh", 30, 17, 30.5, secret: true, shapes: new[] { Land(0.12), Rock(0.15, 0.05) });
-            Add("mod/bottleneck", "Bottleneck", "Bottleneck", 40, 29, 38, layer: "modBottleneck", shapes: new[] { Land(0.3, 0.5) });
-            Add("mod/huelva", "Huelva", "Huelva", 41, 1, 38, layer: "modHuelva", shapes: new[] { Land(0.3), Town(0, 0) });
+            Add("mod/bottleneck", "Bottleneck", "Bottleneck", 40, 24, 46.5, layer: "modBottleneck", shapes: new[] { Land(0.3, 0.5) });
+            Add("mod/huelva", "Huelva", "Huelva", 41, 6, 40, layer: "modHuelva", shapes: new[] { Land(0.3), Town(0, 0) });
             Add("mod/tamarack", "Tamarack", "Tamarack", 42, 18, 46, layer: "modTamarack", shapes: new[] { Land(0.25, 1.4) });
             // Terra Incognita's pieces have no number or centre: the world's roots place them.
             Add("terra-incognita/SmallRock", "Small Rock", "Terra Incognita", 0, double.NaN, double.NaN, onMap: false,

@@ -83,7 +83,8 @@ namespace ChartroomAtSea.Tests
             DragSheet(a.x, a.y, b.x, b.y, button);
         }
 
-        static SheetElement Find(string action) => SheetLayout.Build(Chart, Ui).LastOrDefault(e => e.Action == action);
+        static SheetElement Find(string action) =>
+            SheetLayout.Build(Chart, Ui).LastOrDefault(e => e.Action == action && e.Kind != SheetElement.Kinds.Preview);
 
         /// <summary>
         /// Clicks the element the chart shows for an action, as the player would, scrolling the
