@@ -67,6 +67,21 @@ namespace ChartroomAtSea.Tests
         }
 
         [Fact]
+        public void ALogThatGotShorterOrANewerLogIsReadFromItsStart()
+        {
+            var chart = new ChartData();
+            string path = WriteLog("{\"type\":\"position\",\"day\":1,\"hour\":1,\"lat\":30,\"lon\":10}\n{\"type\":\"position\",\"day\":1,\"hour\":2,\"lat\":30,\"lon\":11}\n");
+            VoyageFollower.PollNow(chart, out string message);
+            Assert.Equal("Following " + Path.GetFileName(path) + ": 2 new positions.", message);
+            File.WriteAllText(path, "");
+            Append(path, "{\"type\":\"position\",\"day\":1,\"hour\":3,\"lat\":30,\"lon\":12}\n");
+            Assert.True(VoyageFollower.PollNow(chart, out _));
+            WriteLog("{\"type\":\"position\",\"day\":1,\"hour\":4,\"lat\":30,\"lon\":13}\n");
+            Assert.True(VoyageFollower.PollNow(chart, out _));
+            Assert.Equal(new double[] { 10, 11, 12, 13 }, chart.Track.Select(p => p.Lon));
+        }
+
+        [Fact]
         public void ComparingListsTheVoyagesAddsOneAndSaysWhyAnotherIsRefused()
         {
             var chart = OpenNewChart();
