@@ -139,7 +139,7 @@ namespace Example
         {
             var root = JsonNode.Parse(File.ReadAllText(SaveFile)).AsObject();
             var items = new JsonArray();
-            foreach (var item in Bought())
+            foreach (var item in Bought().OrderBy(i => i.saveable.instanceId))
                 items.Add(new JsonObject { ["prefab"] = item.saveable.prefabIndex, ["id"] = item.saveable.instanceId, ["sold"] = item.sold, ["amount"] = item.amount });
             root["items"] = items;
             File.WriteAllText(SaveFile, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
@@ -212,11 +212,12 @@ namespace Example
             Console.WriteLine("[Host] Saved to " + SaveFile + ".");
         }
 
+        /// <summary>Loads the save as the game does: its mod data, then its items afresh.</summary>
         public void Load()
         {
             saves.LoadModData();
-            // The game readies its items again after a load.
-            foreach (var item in Bought()) item.OnLoad();
+            foreach (var item in Bought()) UnityEngine.Object.DestroyImmediate(item.gameObject);
+            RestoreItems();
             Frames(1);
         }
 

@@ -104,6 +104,7 @@ namespace ChartroomAtSea.Tests
             Assert.True(element != null, "no element for " + action + " among " +
                 string.Join(" ", SheetLayout.Build(Chart, Ui).Select(e => e.Action).Where(a => a != null)));
             ClickSheet(element.Rect.CenterX, element.Rect.CenterY);
+            Assert.Empty(HostLoop.Errors);
         }
 
         public static bool Shows(string action) => SheetLayout.Build(Chart, Ui).Any(e => e.Action == action);

@@ -21,6 +21,9 @@ namespace ChartroomAtSea.Tests
             string cfg = File.ReadAllText(Path.Combine(Config, Plugin.Guid + ".cfg"));
             Assert.Contains("Chart key = E", cfg);
             Assert.Contains("Enable map menu = false", cfg);
+            foreach (var (type, method) in new[] { (typeof(PrefabsDirectory), "Start"), (typeof(SaveLoadManager), "LoadModData"),
+                (typeof(SaveLoadManager), "SaveModData"), (typeof(StartMenu), "LateUpdate"), (typeof(InventoryHotkeys), "Update") })
+                Assert.Single(HarmonyLib.Harmony.GetPatchInfo(HarmonyLib.AccessTools.DeclaredMethod(type, method)).Owners);
             OpenNewChart();
             hotkeys.slot = -1;
             Host.Key(KeyCode.Alpha2);

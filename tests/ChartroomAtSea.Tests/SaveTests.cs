@@ -37,6 +37,7 @@ namespace ChartroomAtSea.Tests
             Close();
             var item = (ChartParchment)Host.Buy();
             var chart = item.Chart;
+            int id = item.ItemId;
             chart.AddLocation(12, 34).Notes = "Fresh \"water\"\nand ümlauts";
             chart.AddFeature(new ChartFeature { Name = "Rough area", RangeNm = 25 }, 13, 35);
             chart.AddFeature(new ChartFeature { Name = "Fog", Icon = "fog" }, 14, 35);
@@ -63,7 +64,7 @@ namespace ChartroomAtSea.Tests
             // The same JSON, whatever order a stroke's keys come back in.
             Assert.True(System.Text.Json.Nodes.JsonNode.DeepEquals(System.Text.Json.Nodes.JsonNode.Parse(before),
                 System.Text.Json.Nodes.JsonNode.Parse(Plugin.Store.Serialize())));
-            Assert.Equal(items, Plugin.Store.Get(item.ItemId).AllItems().Count());
+            Assert.Equal(items, Plugin.Store.Get(id).AllItems().Count());
         }
 
         [Theory]
@@ -108,7 +109,8 @@ namespace ChartroomAtSea.Tests
             Close();
             Host.Save();
             Host.Load();
-            Assert.False(Plugin.Store.Get(((ChartParchment)Host.Item).ItemId).Track.Single().Locked);
+            var restored = (ChartParchment)Host.Item;
+            Assert.False(Plugin.Store.Get(restored.ItemId).Track.Single().Locked);
         }
 
         [Fact]
