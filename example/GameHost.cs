@@ -91,7 +91,6 @@ namespace Example
             foldable.foldedMesh = new Mesh { name = "map folded" };
             foldable.unfoldedMesh = chart.GetComponent<MeshFilter>().sharedMesh;
             foldable.foldedColSize = new Vector3(0.84f, 0.08f, 0.1f);
-            foldable.value = 40;
             var quad = new GameObject("Quad");
             quad.transform.SetParent(chart.transform, false);
             quad.transform.localPosition = new Vector3(0, 0.011f, 0);

@@ -52,8 +52,6 @@ namespace BepInEx.Logging
         public void LogError(object data) => Log("Error", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogInfo(object data) => Log("Info", data);
-        public void LogMessage(object data) => Log("Message", data);
-        public void LogDebug(object data) => Log("Debug", data);
     }
 }
 
@@ -115,9 +113,8 @@ namespace BepInEx.Configuration
     {
         T value;
         public event EventHandler SettingChanged;
-        public T DefaultValue { get; }
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
-            : base(file, section, key, description) { DefaultValue = value = defaultValue; }
+            : base(file, section, key, description) { value = defaultValue; }
         public override Type SettingType => typeof(T);
         public T Value
         {
@@ -139,7 +136,6 @@ namespace BepInEx.Configuration
         readonly Dictionary<(string, string), ConfigEntryBase> entries = new Dictionary<(string, string), ConfigEntryBase>();
         readonly Dictionary<(string, string), string> stored = new Dictionary<(string, string), string>();
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
@@ -177,7 +173,6 @@ namespace BepInEx.Configuration
 
         public void Save()
         {
-            if (!SaveOnConfigSet) return;
             var text = new StringBuilder();
             foreach (var group in entries.Values.GroupBy(e => e.Section))
             {

@@ -34,7 +34,6 @@ public class ShipItem : PickupableItem
 {
     public bool sold;
     public float amount;
-    public float value = 10;
     public SaveablePrefab saveable;
 
     private void Awake() { saveable = GetComponent<SaveablePrefab>(); }

@@ -24,7 +24,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         public static bool GetMouseButton(int button) => held.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => down.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => up.Contains(KeyCode.Mouse0 + button);
@@ -51,16 +50,12 @@ namespace UnityEngine
     {
         public static int frameCount { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static float time { get; private set; }
-        public static float deltaTime { get; private set; }
         public static float timeScale { get; set; } = 1f;
 
         internal static void Advance(float seconds)
         {
             frameCount++;
             unscaledTime += seconds;
-            deltaTime = seconds * timeScale;
-            time += deltaTime;
         }
     }
 }

@@ -37,7 +37,6 @@ namespace UnityEngine
 
         // Takes effect at the end of the frame, as in Unity.
         public static void Destroy(Object obj) { if (obj) HostLoop.Doomed.Add(obj); }
-        public static void Destroy(Object obj, float delay) => Destroy(obj);
 
         public static void DestroyImmediate(Object obj)
         {
@@ -116,7 +115,6 @@ namespace UnityEngine
         internal bool persistent;
         bool active = true;
         public int layer;
-        public string tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name)
@@ -154,17 +152,6 @@ namespace UnityEngine
         public Component GetComponent(Type type) => components.FirstOrDefault(c => c && type.IsInstanceOfType(c));
         public T GetComponent<T>() => (T)(object)components.FirstOrDefault(c => c is T && c);
         public T[] GetComponents<T>() => components.Where(c => c is T && c).Cast<T>().ToArray();
-        public T GetComponentInChildren<T>()
-        {
-            var own = GetComponent<T>();
-            if (own != null) return own;
-            foreach (Transform child in transform.children)
-            {
-                var found = child.gameObject.GetComponentInChildren<T>();
-                if (found != null) return found;
-            }
-            return default;
-        }
 
         internal void WakeTree()
         {
@@ -175,7 +162,7 @@ namespace UnityEngine
 
         internal GameObject CopyTree(Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(name) { layer = layer, tag = tag, active = active };
+            var copy = new GameObject(name) { layer = layer, active = active };
             map[this] = copy;
             map[transform] = copy.transform;
             copy.transform.localPosition = transform.localPosition;
@@ -216,7 +203,6 @@ namespace UnityEngine
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type type) => owner.GetComponent(type);
         public T[] GetComponents<T>() => owner.GetComponents<T>();
-        public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>();
 
         internal virtual IEnumerable<Type> Required() => Type.EmptyTypes;
         internal virtual void Wake() { }
@@ -234,7 +220,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -306,7 +291,6 @@ namespace UnityEngine
 
         // Direct children only, by exact name.
         public Transform Find(string n) => children.FirstOrDefault(c => c && c.gameObject.name == n);
-        public System.Collections.IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
     }
 
     /// <summary>

@@ -187,7 +187,6 @@ namespace UnityEngine
     {
         public bool enabled = true;
         public Material sharedMaterial;
-        public Material material { get { return sharedMaterial; } set { sharedMaterial = value; } }
     }
     public sealed class MeshRenderer : Renderer { }
     public sealed class SpriteRenderer : Renderer
@@ -195,7 +194,7 @@ namespace UnityEngine
         public Sprite sprite;
         public Color color = Color.white;
     }
-    public sealed class MeshFilter : Component { public Mesh sharedMesh; public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } } }
+    public sealed class MeshFilter : Component { public Mesh sharedMesh; }
 
     public class Collider : Component { public bool enabled = true; }
     public sealed class BoxCollider : Collider { public Vector3 size = Vector3.one; public Vector3 center; }
