@@ -2323,8 +2323,8 @@ namespace ChartroomAtSea
                 var id = SimpleJson.Str(node, "id", null);
                 // Track points need a latitude, longitude and id not used by any earlier item.
                 if (!lat.HasValue || !lon.HasValue || string.IsNullOrEmpty(id) || !ids.Add(id)) continue;
-                // Loaded track points are unlocked unless the file says so, as Json writes, their longitude
-                // allows ±360, and unknown keys go to Extra.
+                // Loaded track points are unlocked unless the file says otherwise (Json writes only
+                // a true "locked"), their longitude allows ±360, and unknown keys go to Extra.
                 var point = new ChartTrackPoint
                 {
                     Id = id,

@@ -434,14 +434,15 @@ internal sealed class ChartMode : MonoBehaviour
         float scroll = Input.mouseScrollDelta.y;
         if (onSheet && Mathf.Abs(scroll) > 0.01f)
         {
-            // The wheel goes to the first region under the pointer: library list, boat list, compare
-            // overlay, items list, art inspector (browses images), other inspector content (104
-            // units per notch), and otherwise the map. Scrolling up gives -2 and moves a list toward its top. The
+            // The wheel goes to the first region under the pointer: library list, boat list, items
+            // list, art inspector (browses images), other inspector content (104 units per notch),
+            // and otherwise the map. Scrolling up gives -2 and moves a list toward its top. The
             // map zooms by 1.2 per notch around the pointer. Over other interface nothing scrolls,
             // but a redraw is still requested.
             int twoLines = scroll > 0 ? -2 : 2;
             if (Ui.LibraryOpen && SheetLayout.LibraryList(chart).Contains(sheet.x, sheet.y)) Ui.LibraryScroll += twoLines;
             else if (Ui.BoatsOpen && SheetLayout.BoatList(chart).Contains(sheet.x, sheet.y)) Ui.BoatScroll += twoLines;
+            // The open compare overlay scrolls its voyage file list the same way.
             else if (Ui.CompareOpen && SheetLayout.LibraryBox(chart).Contains(sheet.x, sheet.y)) Ui.CompareScroll += twoLines;
             else if (chart.RightOpen && SheetLayout.ItemsList.Contains(sheet.x, sheet.y)) Ui.ItemsScroll += twoLines;
             else if (chart.LeftOpen && Ui.Tool == "art" && Ui.ArtFiles.Length > 1 &&
