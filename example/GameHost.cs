@@ -18,7 +18,7 @@ namespace Example
     public sealed class GameHost
     {
         const float Frame = 1f / 60f;
-        const int BlankChart = 115, SeaChart = 43100;
+        const int BlankChart = 115;
         public readonly string Folder;
         public Plugin Plugin { get; private set; }
         public GoPointer Player { get; private set; }

@@ -118,13 +118,12 @@ namespace ChartroomAtSea.Tests
             Assert.Equal("a-wide", art.Name);
             Close();
             Host.Save();
-            var saved = SimpleJson.ParseObject(SimpleJson.ParseObject(File.ReadAllText(Path.Combine(Host.Folder, "save.json")))
-                .Let(save => SimpleJson.Str(SimpleJson.Obj(save, "modData"), ChartStore.Key)));
-            var png = SimpleJson.Arr(SimpleJson.Obj(SimpleJson.Arr(saved, "charts").Cast<Dictionary<string, object>>()
-                .Single(c => SimpleJson.Int(c, "item") == ((ChartParchment)Host.Item).ItemId), "chart"), "imageAssets")
-                .Cast<Dictionary<string, object>>().Single();
+            var save = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(Host.Folder, "save.json")));
+            var store = System.Text.Json.Nodes.JsonNode.Parse((string)save["modData"][ChartStore.Key]);
+            var saved = store["charts"].AsArray().Single(c => (int)c["item"] == ((ChartParchment)Host.Item).ItemId);
+            string png = (string)saved["chart"]["imageAssets"][0]["png"];
             var image = new Texture2D(2, 2);
-            Assert.True(ImageConversion.LoadImage(image, Convert.FromBase64String(SimpleJson.Str(png, "png"))));
+            Assert.True(ImageConversion.LoadImage(image, Convert.FromBase64String(png)));
             Assert.Equal((1024, 512), (image.width, image.height));
             Host.Run("set Artwork.Picture folders  ");
         }
@@ -195,9 +194,3 @@ namespace ChartroomAtSea.Tests
             Assert.Empty(ImageDecoder.CollectImages(null));
         }
     }
-
-    internal static class Functional
-    {
-        public static TResult Let<T, TResult>(this T value, Func<T, TResult> f) => f(value);
-    }
-}
