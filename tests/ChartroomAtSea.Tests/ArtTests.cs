@@ -194,3 +194,4 @@ namespace ChartroomAtSea.Tests
             Assert.Empty(ImageDecoder.CollectImages(null));
         }
     }
+}
