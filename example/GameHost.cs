@@ -247,6 +247,8 @@ namespace Example
         {
             Console.WriteLine(camera.enabled ? "[Screen] The chart is open:" : "[Screen] No chart is open. Look text: " + (Item ? Item.lookText : ""));
             if (!camera.enabled) return;
+            // The stage is shared: settings redraw every parchment, so the open one is drawn again.
+            ChartMode.Current.Redraw();
             foreach (var t in ScreenTexts())
             {
                 var at = SheetToScreen(t.X, t.Y);
@@ -281,7 +283,9 @@ namespace Example
                     case "type": Type(rest.Replace("\\n", "\n").Replace("\\b", "\b")); break;
                     case "wait": Wait(F(w[1])); break;
                     case "buy": Buy(); break;
-                    case "look": Item.pointedAtBy = Player; Frames(1); Console.WriteLine("[Host] Looking at: " + Item.lookText); break;
+                    case "look":
+                        foreach (var other in UnityEngine.Object.FindObjectsOfType<ShipItem>()) other.pointedAtBy = null;
+                        Item.pointedAtBy = Player; Frames(1); Console.WriteLine("[Host] Looking at: " + Item.lookText); break;
                     case "away": Item.pointedAtBy = null; Frames(1); break;
                     case "pickup": Player.heldItem = Item; Item.held = Player; Frames(1); break;
                     case "drop": Player.heldItem = null; Item.held = null; Frames(1); break;

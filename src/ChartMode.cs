@@ -277,9 +277,9 @@ internal sealed class ChartMode : MonoBehaviour
         // Pointer state is recorded before HideWalkingAids deactivates it.
         mapPointerWasActive = mapPointer && mapPointer.activeSelf;
         reportedReshown = false;
+        openedAt = Time.unscaledTime;
         HideWalkingAids();
         if (UISoundPlayer.instance) UISoundPlayer.instance.PlayParchmentSound();
-        openedAt = Time.unscaledTime;
         // Press state lives on the reused instance, so it is cleared here in case the previous
         // session ended in the middle of a drag.
         pressButton = -1; dragging = false; drag = Drag.None;
@@ -534,6 +534,7 @@ internal sealed class ChartMode : MonoBehaviour
         if (string.IsNullOrEmpty(typed)) return;
         // The length limit comes from the item the field was focused on.
         int limit = MultilineLimit(Ui.FocusedField, chart.Item(fieldItemId));
+        bool enter = false;
         foreach (char c in typed)
         {
             {
@@ -553,10 +554,10 @@ internal sealed class ChartMode : MonoBehaviour
             else if (c == '\n' || c == '\r')
             {
                 // Multiline fields add '\n' for either '\n' or '\r'. Single-line fields commit on
-                // Enter and skip the rest of this frame's input. Example: typing "ab" then Enter
-                // in a name field commits "ab".
+                // Enter, after the search copy below, and skip the rest of this frame's input.
+                // Example: typing "ab" then Enter in a name field commits "ab".
                 if (limit > 0) Ui.FieldText += "\n";
-                else { CommitField(); dirty = true; return; }
+                else { enter = true; break; }
             }
             else if (!char.IsControl(c) && Ui.FieldText.Length < (limit > 0 ? limit : 100)) Ui.FieldText += c;
         }
@@ -565,6 +566,7 @@ internal sealed class ChartMode : MonoBehaviour
         if (Ui.FocusedField == "search") { Ui.LibrarySearch = Ui.FieldText; Ui.LibraryScroll = 0; }
         if (Ui.FocusedField == "items-search") { Ui.ItemsSearch = Ui.FieldText; Ui.ItemsScroll = 0; }
         if (Ui.FocusedField == "boat-search") { Ui.BoatSearch = Ui.FieldText; Ui.BoatScroll = 0; }
+        if (enter) CommitField();
         dirty = true;
     }
 
@@ -713,7 +715,7 @@ internal sealed class ChartMode : MonoBehaviour
         }
         switch (field)
         {
-            // Search text was already applied keystroke by keystroke.
+            // Type copies search text into its search every frame, Enter's frame included.
             case "search": case "items-search": case "boat-search": return;
             case "speed":
                 // Speed changes only when the text differs from the shown value and parses within

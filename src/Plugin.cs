@@ -86,12 +86,13 @@ namespace ChartroomAtSea
             GameWorld.Install();
             ChartShops.Install();
             VoyageFollower.Install(gameObject);
-            // The map setting is applied once at start and again on every change. Open parchments
-            // are redrawn so the change shows at once.
+            // The map setting is applied once at start and again on every change. The open chart's
+            // menu bar takes it before parchments are redrawn, so the change shows at once.
             ChartMap.Enabled = MapMenu.Value;
             MapMenu.SettingChanged += (_, __) =>
             {
                 ChartMap.Enabled = MapMenu.Value;
+                if (ChartMode.Ui != null) ChartMode.Ui.MapMenu = MapMenu.Value;
                 foreach (var p in FindObjectsOfType<ChartParchment>())
                     p.Redraw();
             };

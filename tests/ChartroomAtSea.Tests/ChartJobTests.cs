@@ -303,13 +303,12 @@ namespace ChartroomAtSea.Tests
             var chart = OpenNewChart();
             var a = AddLocation(12, 36, "Alpha");
             var b = AddLocation(16, 38, "Beta");
-            // The search filters as it is typed.
+            // The search filters as it is typed, also when Enter comes in the same frame.
             Act("field:items-search");
-            Host.Type("alp");
+            Host.Type("alp\n");
             Assert.True(Shows("item:" + a.Id));
             Assert.False(Shows("item:" + b.Id));
-            Host.Type("\b\b\b");
-            Host.Key(KeyCode.Escape);
+            Fill("items-search", "");
             Assert.True(Shows("item:" + b.Id));
             Act("items-filter:artwork");
             Assert.False(Shows("item:" + a.Id));

@@ -34,5 +34,19 @@ namespace ChartroomAtSea.Tests
             string second = Run(folder, "look\nkey E\nwait 0.3\nscreen\n");
             Assert.Contains("Harbour", second);
         }
+
+        [Fact]
+        public void LookAndScreenFollowTheNewestChart()
+        {
+            Game.OpenNewChart();
+            Game.Host.Key(UnityEngine.KeyCode.Escape);
+            var second = Game.Host.Buy();
+            Game.Host.Run("look");
+            Game.Host.Key(UnityEngine.KeyCode.E);
+            Assert.True(ChartMode.Current == second);
+            Game.Host.Run("set Chart.Highlight color 2E8B57FF");
+            Game.Host.Run("set Chart.Highlight color 801A0EFF");
+            Assert.Contains("Chart tools", PluginTests.Logged(() => Game.Host.Run("screen")));
+        }
     }
 }

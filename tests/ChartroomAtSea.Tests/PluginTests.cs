@@ -76,7 +76,9 @@ namespace ChartroomAtSea.Tests
             var item = (ChartParchment)Host.Buy();
             Host.Run("look");
             Assert.Equal("open chart (E)", item.lookText);
-            Host.Key(KeyCode.E);
+            var lookText = UnityEngine.Object.FindObjectOfType<LookUI>().gameObject;
+            Host.Wait(0.2f);
+            Assert.DoesNotContain("came back on", Logged(() => Host.Key(KeyCode.E)));
             Assert.True(ChartMode.Current == item);
             Assert.False(Refs.playerControl);
             Assert.False(MouseLook.look);
@@ -84,6 +86,9 @@ namespace ChartroomAtSea.Tests
             Assert.True(cam.enabled);
             Assert.Equal(40f, cam.fieldOfView);
             Host.Wait(0.3f);
+            lookText.SetActive(true);
+            Assert.Contains("The look text came back on", Logged(() => Host.Frames(1)));
+            Assert.False(lookText.activeSelf);
             Host.Key(KeyCode.E);
             Assert.False(ChartMode.Current);
             Assert.True(Refs.playerControl);
@@ -144,12 +149,13 @@ namespace ChartroomAtSea.Tests
             OpenNewChart();
             Host.Run("set Chart.Highlight color 112233FF");
             Assert.Equal(new Color32(0x11, 0x22, 0x33, 0xFF), (Color32)ChartRenderer.Color(Ink.Accent));
-            Host.Run("set Chart.Enable map menu true");
+            // The open chart's bar changes with the setting itself, before any frame runs.
+            Plugin.MapMenu.Value = true;
             Assert.True(ChartMap.Enabled);
             Assert.True(Shows("menu:Map"));
-            Host.Run("set Chart.Enable map menu false");
-            Host.Run("set Chart.Highlight color 801A0EFF");
+            Plugin.MapMenu.Value = false;
             Assert.False(Shows("menu:Map"));
+            Host.Run("set Chart.Highlight color 801A0EFF");
         }
 
         internal static string Logged(Action action)
