@@ -4,6 +4,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using Xunit;
+using static ChartroomAtSea.Tests.Game;
 
 namespace ChartroomAtSea.Tests
 {
@@ -38,15 +39,15 @@ namespace ChartroomAtSea.Tests
         [Fact]
         public void LookAndScreenFollowTheNewestChart()
         {
-            Game.OpenNewChart();
-            Game.Host.Key(UnityEngine.KeyCode.Escape);
-            var second = Game.Host.Buy();
-            Game.Host.Run("look");
-            Game.Host.Key(UnityEngine.KeyCode.E);
+            OpenNewChart();
+            Host.Key(UnityEngine.KeyCode.Escape);
+            var second = Host.Buy();
+            Host.Run("look");
+            Host.Key(UnityEngine.KeyCode.E);
             Assert.True(ChartMode.Current == second);
-            Game.Host.Run("set Chart.Highlight color 2E8B57FF");
-            Game.Host.Run("set Chart.Highlight color 801A0EFF");
-            Assert.Contains("Chart tools", PluginTests.Logged(() => Game.Host.Run("screen")));
+            Host.Run("set Chart.Highlight color 2E8B57FF");
+            Host.Run("set Chart.Highlight color 801A0EFF");
+            Assert.Contains("Chart tools", PluginTests.Logged(() => Host.Run("screen")));
         }
     }
 }
