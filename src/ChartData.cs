@@ -1926,7 +1926,8 @@ namespace ChartroomAtSea
             {
                 var from = SimpleJson.Obj(raw, "from");
                 // The start may come from a "from" object, flat fromLat and fromLon, or the
-                // position itself, tried in that order.
+                // position itself, tried in that order. With none of them the position has no lat or
+                // lon, so Accept refuses it.
                 double? fromLat = (from == null ? null : SimpleJson.Num(from, "lat")) ?? SimpleJson.Num(raw, "fromLat") ?? SimpleJson.Num(raw, "lat");
                 double? fromLon = (from == null ? null : SimpleJson.Num(from, "lon")) ?? SimpleJson.Num(raw, "fromLon") ?? SimpleJson.Num(raw, "lon");
                 var t = SimpleJson.Num(raw, "t");
@@ -1937,7 +1938,7 @@ namespace ChartroomAtSea
                     SpeedKn = Clamp(SimpleJson.Num(raw, "speedKn") ?? 0, 0, 40),
                     Hours = Clamp(SimpleJson.Num(raw, "hours") ?? 0, 0, 1000),
                     Percent = Clamp(SimpleJson.Num(raw, "percent") ?? 0, 0, 100), CreatedAt = SimpleJson.Str(raw, "createdAt", ""),
-                    FromLat = fromLat.Value, FromLon = fromLon.Value, FromLabel = (from == null ? null : SimpleJson.Str(from, "label", "")) ?? "" };
+                    FromLat = fromLat ?? 0, FromLon = fromLon ?? 0, FromLabel = (from == null ? null : SimpleJson.Str(from, "label", "")) ?? "" };
                 if (Accept(raw, position, "t", "sigmaNm", "label", "course", "speedKn", "hours", "percent", "createdAt", "from")) chart.DrPositions.Add(position);
             }
             // Read after the positions; a missing value keeps the default of 10.

@@ -553,10 +553,10 @@ internal sealed class ChartMode : MonoBehaviour
             if (c == '\b') { if (Ui.FieldText.Length > 0) Ui.FieldText = Ui.FieldText.Substring(0, Ui.FieldText.Length - 1); }
             else if (c == '\n' || c == '\r')
             {
-                // Multiline fields add '\n' for either '\n' or '\r'. Single-line fields commit on
-                // Enter, after the search copy below, and skip the rest of this frame's input.
+                // Multiline fields add '\n' for either '\n' or '\r', up to their cap. Single-line fields
+                // commit on Enter, after the search copy below, and skip the rest of this frame's input.
                 // Example: typing "ab" then Enter in a name field commits "ab".
-                if (limit > 0) Ui.FieldText += "\n";
+                if (limit > 0) { if (Ui.FieldText.Length < limit) Ui.FieldText += "\n"; }
                 else { enter = true; break; }
             }
             else if (!char.IsControl(c) && Ui.FieldText.Length < (limit > 0 ? limit : 100)) Ui.FieldText += c;

@@ -44,9 +44,9 @@ namespace ChartroomAtSea
         {
             base.OnLoad();
             Surface = base.transform.Find(SurfaceName);
-            // Read before SetRolled can change the size, so the collider size as loaded is taken
-            // as the unrolled size.
-            unfoldedColliderSize = gameObject.GetComponent<BoxCollider>().size;
+            // Read on the first load, before SetRolled can change the size, so the collider size as
+            // loaded is taken as the unrolled size; a later load may find it already folded.
+            if (unfoldedColliderSize == Vector3.zero) unfoldedColliderSize = gameObject.GetComponent<BoxCollider>().size;
             // Applies the loaded amount to the mesh, collider and surface.
             SetRolled(Rolled);
             // The texture check means a second OnLoad reuses the existing texture and material

@@ -260,6 +260,7 @@ namespace ChartroomAtSea
     internal sealed class VoyageCarry
     {
         public bool NewSession;
+        public bool NewGame;
         public string Game;
         public bool Vanilla;
     }

@@ -188,7 +188,7 @@ namespace ChartroomAtSea
             bool vanilla = carry.Vanilla;
             // Set by a header for a different game and consumed by the next position, just like
             // newSession.
-            bool newGame = false;
+            bool newGame = carry.NewGame;
             if (!string.IsNullOrEmpty(text))
             {
                 foreach (string raw in text.Split('\n'))
@@ -503,9 +503,10 @@ namespace ChartroomAtSea
                     newGame = false;
                 }
             }
-            // Written back so the next read of the same file continues from the session, game and
-            // world kind reached here.
+            // Written back so the next read of the same file continues from the session, game,
+            // pending new-game flag and world kind reached here.
             carry.NewSession = newSession;
+            carry.NewGame = newGame;
             carry.Game = game;
             carry.Vanilla = vanilla;
             return result;

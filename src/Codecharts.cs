@@ -160,7 +160,7 @@ namespace ChartroomAtSea
             }
             // With two or three parts, each must be unsigned digits with an optional fraction.
             // This also guarantees that the Double.Parse calls below succeed.
-            if (parts.Count > 3 || parts.Exists(delegate(string p)
+            if (parts.Count == 0 || parts.Count > 3 || parts.Exists(delegate(string p)
                 { return !Regex.IsMatch(p, @"^\d+(\.\d+)?$"); })) return Double.NaN;
             double h = Double.Parse(parts[0], CultureInfo.InvariantCulture);
             double m = Double.Parse(parts[1], CultureInfo.InvariantCulture);

@@ -1334,8 +1334,9 @@ namespace ChartroomAtSea
             // none.
             var start = ReckoningStart(chart, ui);
             top = Lines(list, x, top, w, new[] { start != null ? start.Label : "No position yet. Click the chart to choose where you are." });
-            // Offered only after a chart pick, and only when there are DR positions.
-            if (ui.DrPicked != null && chart.DrPositions.Count > 0)
+            // Offered only after a chart pick, and only when there is a DR position or a recorded
+            // or manual track point for ReckoningStart to fall back on.
+            if (ui.DrPicked != null && (chart.DrPositions.Count > 0 || chart.Track.Exists(p => p.Source == "voyage" || p.Source == "manual")))
             {
                 list.Add(Button(new SheetRect(x, top - ButtonHeight, w, ButtonHeight), "Use your latest position", "dr-latest"));
                 top -= ButtonHeight + 12f;

@@ -272,10 +272,16 @@ namespace ChartroomAtSea.Tests
             Fill("dr-course", "E");
             Fill("dr-speed", "6");
             Fill("dr-hours", "2:30");
+            Fill("dr-day", "12");
+            Fill("dr-time", ":");
+            Act("dr-plot");
+            Assert.StartsWith("Enter both day and time", Ui.DrMessage);
+            Fill("dr-time", "14:30");
             Act("dr-plot");
             var position = chart.DrPositions.Single();
             Assert.Equal(34, position.Lat, 2);
             Assert.Equal(14 + 15 / 140.0, position.Lon, 3);
+            Assert.Equal(12 * 24 + 14.5 + 2.5, position.T);
         }
 
         [Fact]
