@@ -8,9 +8,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Runtime.Serialization.Json;
-using UnityEngine;
 
 namespace ChartroomAtSea
 {

@@ -4,8 +4,6 @@
  * grain) or stamped from a named tip texture (tip, spacing, rotation), and the fields of the other
  * kind keep their defaults.
  */
-using System.Runtime.Serialization.Json;
-using UnityEngine;
 
 namespace ChartroomAtSea
 {

@@ -3,7 +3,6 @@
  * flag and its outline shapes, plus a number, layer key, on-map flag and centre that stay writable
  * after construction.
  */
-using UnityEngine;
 
 namespace ChartroomAtSea
 {

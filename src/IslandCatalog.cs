@@ -8,9 +8,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Text;
-using UnityEngine;
 namespace ChartroomAtSea
 {
     internal static partial class IslandCatalog
