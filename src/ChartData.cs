@@ -2039,7 +2039,7 @@ namespace ChartroomAtSea
             {
                 var node = Json(item);
                 // A missing t is written as null; the start is nested under "from".
-                node["t"] = item.T.HasValue ? (double)item.T.Value : (object)null;
+                node["t"] = item.T.HasValue ? item.T.Value : null;
                 node["sigmaNm"] = item.SigmaNm; node["label"] = item.Label; node["course"] = item.Course;
                 node["speedKn"] = item.SpeedKn; node["hours"] = item.Hours; node["percent"] = item.Percent; node["createdAt"] = item.CreatedAt;
                 node["from"] = new Dictionary<string, object> { ["lat"] = item.FromLat, ["lon"] = item.FromLon, ["label"] = item.FromLabel };

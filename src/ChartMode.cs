@@ -1101,7 +1101,7 @@ internal sealed class ChartMode : MonoBehaviour
         double bearing = Math.Round(raw / step) * step % 360;
         // Without Ctrl, distance may snap along the bearing through SnapAlongRay. Ctrl, or no snap
         // target, leaves it free.
-        double? snappedNm = free ? (double?)null : chart.SnapAlongRay(map, pressPoint, bearing, at.x, at.y);
+        double? snappedNm = free ? null : chart.SnapAlongRay(map, pressPoint, bearing, at.x, at.y);
         snapped = snappedNm != null;
         // Free distance is rounded to whole nautical miles with a minimum of 1, while snapped
         // distance keeps 0.1 nm. Tolerance is copied from the last search, or is 10 when there is
@@ -1716,7 +1716,7 @@ internal sealed class ChartMode : MonoBehaviour
         var end = ChartGeometry.DeadReckon(new GeoPoint(start.Lat, start.Lon), course, speed, hours, out double nm);
         chart.AddDr(new ChartDr
         {
-            Lat = end.Lat, Lon = end.Lon, T = startTime == null ? (double?)null : startTime.Value + hours,
+            Lat = end.Lat, Lon = end.Lon, T = startTime == null ? null : startTime.Value + hours,
             SigmaNm = ChartGeometry.DrSigma(start.SigmaNm, percent, nm),
             Course = course, SpeedKn = speed, Hours = hours, Percent = percent,
             FromLat = start.Lat, FromLon = start.Lon, FromLabel = start.Label,

@@ -90,7 +90,7 @@ namespace ChartroomAtSea
                 return;
             }
             // Never roll up the chart that is open.
-            if (ChartMode.Current == (Component)this) return;
+            if (ChartMode.Current == this) return;
             SetRolled(!Rolled);
             UISoundPlayer.instance.PlayParchmentSound();
         }
@@ -109,7 +109,7 @@ namespace ChartroomAtSea
         {
             base.ExtraLateUpdate();
             // While this chart is open, it shows no outline.
-            if (ChartMode.Current == (Component)this)
+            if (ChartMode.Current == this)
             {
                 // Fetched once and cached in the field declared below.
                 if (!outlineComponent) outlineComponent = GetComponent<cakeslice.Outline>();
@@ -139,7 +139,7 @@ namespace ChartroomAtSea
             // Without a surface no texture is made, so nothing is drawn.
             if (!texture) return;
             ChartRenderer.Render(texture, Plugin.Store.Get(ItemId) ?? Blank,
-                                 ChartMode.Current == (Component)this ? ChartMode.Ui : null);
+                                 ChartMode.Current == this ? ChartMode.Ui : null);
         }
 
         public void OnDestroy()
@@ -148,7 +148,7 @@ namespace ChartroomAtSea
             // material.
             base.OnDestroy();
             // Chart mode is closed before the texture and material are freed.
-            if (ChartMode.Current == (Component)this) ChartMode.Close();
+            if (ChartMode.Current == this) ChartMode.Close();
             // Release frees the texture's GPU memory before the object itself is destroyed.
             if (texture) { texture.Release(); Destroy(texture); }
             if (material) Destroy(material);

@@ -290,7 +290,7 @@ namespace ChartroomAtSea
                     double? hour = SimpleJson.Num(obj, "hour");
                     // t counts hours from day 0: day 3 at hour 6.5 gives 3 * 24 + 6.5 = 78.5. Both
                     // a usable day and a finite hour are needed, else the record is untimed.
-                    double? t = dayText.Length > 0 && Finite(hour) ? (double?)(day.Value * MaxGapHours + hour.Value) : null;
+                    double? t = dayText.Length > 0 && Finite(hour) ? day.Value * MaxGapHours + hour.Value : null;
                     string time = t != null ? ClockText(hour.Value) : "";
                     double? utc = SimpleJson.Num(obj, "utc");
                     // A utc that is not finite or not positive is treated as absent.
@@ -365,9 +365,9 @@ namespace ChartroomAtSea
                             Error = error.Value,
                             Locked = true,
                             Boat = Clean(SimpleJson.Str(obj, "boat", null), 60),
-                            Course = Finite(SimpleJson.Num(obj, "course")) ? (double?)NormalizeDeg(SimpleJson.Num(obj, "course").Value) : null,
+                            Course = Finite(SimpleJson.Num(obj, "course")) ? NormalizeDeg(SimpleJson.Num(obj, "course").Value) : null,
                             Knots = Finite(SimpleJson.Num(obj, "knots")) && SimpleJson.Num(obj, "knots").Value >= 0 ? SimpleJson.Num(obj, "knots") : null,
-                            WindFrom = Finite(SimpleJson.Num(obj, "windFrom")) ? (double?)NormalizeDeg(SimpleJson.Num(obj, "windFrom").Value) : null,
+                            WindFrom = Finite(SimpleJson.Num(obj, "windFrom")) ? NormalizeDeg(SimpleJson.Num(obj, "windFrom").Value) : null,
                             WindKnots = Finite(SimpleJson.Num(obj, "windKnots")) && SimpleJson.Num(obj, "windKnots").Value >= 0 ? SimpleJson.Num(obj, "windKnots") : null,
                             WindSpeed = Finite(SimpleJson.Num(obj, "windSpeed")) && SimpleJson.Num(obj, "windSpeed").Value >= 0 ? SimpleJson.Num(obj, "windSpeed") : null,
                         });
@@ -457,7 +457,7 @@ namespace ChartroomAtSea
                             Origin = Clean(SimpleJson.Str(obj, "origin", null), 100), Destination = destination,
                             DestinationIsland = SimpleJson.Int(obj, "destinationIsland") ?? -1, Day = dayText,
                             Time = time, OriginLat = originLat.Value, OriginLon = originLon.Value,
-                            Heading = Finite(heading) && points != null && points.Value > 0 ? (double?)NormalizeDeg(heading.Value) : null,
+                            Heading = Finite(heading) && points != null && points.Value > 0 ? NormalizeDeg(heading.Value) : null,
                             Points = Finite(heading) && points != null && points.Value > 0 ? points : null,
                             Miles = Finite(miles) && miles.Value > 0 ? miles : null,
                             ApproxLat = ValidCoord(approxLat, approxLon) && decimals != null ? approxLat : null,
@@ -474,7 +474,7 @@ namespace ChartroomAtSea
                     double? from = SimpleJson.Num(obj, "windFrom");
                     // The recorded direction the wind comes from is turned into the direction it
                     // blows toward: from 270 gives 90, named E.
-                    double? windTo = Finite(from) ? (double?)NormalizeDeg(from.Value + 180.0) : null;
+                    double? windTo = Finite(from) ? NormalizeDeg(from.Value + 180.0) : null;
                     double? windKnots = SimpleJson.Num(obj, "knots");
                     double? courseDeg = SimpleJson.Num(obj, "course");
                     double? hull = SimpleJson.Num(obj, "hull");
@@ -489,7 +489,7 @@ namespace ChartroomAtSea
                         WindKnots = Finite(windLocalKnots) && windLocalKnots.Value >= 0 ? windLocalKnots : null,
                         WindSpeed = Finite(windSpeedMs) && windSpeedMs.Value >= 0 ? windSpeedMs : null,
                         Boat = Clean(SimpleJson.Str(obj, "boat", null), 60),
-                        Course = Finite(courseDeg) ? (double?)NormalizeDeg(courseDeg.Value) : null,
+                        Course = Finite(courseDeg) ? NormalizeDeg(courseDeg.Value) : null,
                         Knots = Finite(windKnots) && windKnots.Value >= 0 ? windKnots : null,
                         Hull = Finite(hull) && hull.Value >= 0 && hull.Value <= 100 ? hull : null,
                         Event = Clean(SimpleJson.Str(obj, "event", null), 30),
@@ -591,7 +591,7 @@ namespace ChartroomAtSea
             {
                 DistanceNm = distance,
                 MovingHours = movingHours,
-                AverageKn = movingHours > 0 ? (double?)(timedDistance / movingHours) : null,
+                AverageKn = movingHours > 0 ? timedDistance / movingHours : null,
             };
         }
 
@@ -667,7 +667,7 @@ namespace ChartroomAtSea
                 // rule is checked again after this loop.
                 if (!RecordedCoord(lat, lon) || !Finite(t)) continue;
                 double? from = SimpleJson.Num(obj, "windFrom");
-                double? windTo = Finite(from) ? (double?)NormalizeDeg(from.Value + 180.0) : null;
+                double? windTo = Finite(from) ? NormalizeDeg(from.Value + 180.0) : null;
                 // Floor keeps the hour in [0, 24): t = 50.25 gives day 2 and hour 2.25, shown
                 // "02:15"; t = -3 gives day -1, hour 21 and an empty Day text.
                 int day = (int)Math.Floor(t.Value / MaxGapHours);
@@ -872,7 +872,7 @@ namespace ChartroomAtSea
                 double lat = island.Lat + offsetLat.Value, lon = island.Lon + offsetLon.Value;
                 if (ValidCoord(lat, lon)) return new GeoPoint(lat, lon);
             }
-            return vanilla ? (GeoPoint?)new GeoPoint(island.Lat, island.Lon) : null;
+            return vanilla ? new GeoPoint(island.Lat, island.Lon) : null;
         }
 
         static bool NearRoot(double aLat, double aLon, double bLat, double bLon)

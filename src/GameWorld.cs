@@ -36,7 +36,7 @@ namespace ChartroomAtSea
         {
             if (offsets == null) Read();
             GeoPoint offset;
-            return offsets.TryGetValue(number, out offset) ? offset : (GeoPoint?)null;
+            return offsets.TryGetValue(number, out offset) ? offset : null;
         }
 
         private static List<ChartMap.TerraRoot> Roots()
