@@ -1625,7 +1625,7 @@ namespace ChartroomAtSea
                 var text = value as string;
                 // Trimmed, non-blank, unique text only, and at most 12 ids; non-string entries are
                 // skipped.
-                if (text != null && text.Trim().Length > 0 && !result.Contains(text.Trim()) && result.Count < 12) result.Add(text.Trim());
+                if (text != null && text.Trim().Length > 0 && !result.Contains(text.Trim()) && result.Count < BoatCatalog.MaxBoats) result.Add(text.Trim());
             }
             return result.ToArray();
         }
@@ -1781,7 +1781,7 @@ namespace ChartroomAtSea
                     ShowIsland = SimpleJson.Bool(raw, "showIsland") ?? true,
                     ShowName = SimpleJson.Bool(raw, "showName") ?? true,
                     BoatIds = BoatIdsFrom(SimpleJson.Arr(raw, "boatIds") ?? (SimpleJson.Str(raw, "boatId", null) == null ? null : new List<object> { SimpleJson.Str(raw, "boatId", null) })),
-                    RangeNm = Clamp(SimpleJson.Num(raw, "rangeNm") ?? 0, 0, 500),
+                    RangeNm = Clamp(SimpleJson.Num(raw, "rangeNm") ?? 0, 0, ChartGeometry.MaxRangeNm),
                     Icon = ChartIcons.IsIcon(icon) ? icon : null,
                     Size = Array.IndexOf(Sizes, size) >= 0 ? size : null,
                 };
@@ -1885,8 +1885,8 @@ namespace ChartroomAtSea
                 // an anchor is kept only for the kinds "feature", "route" and "saved-point" and
                 // with an id.
                 ChartSearch s = new ChartSearch { Bearing = ChartGeometry.Normalize(bearing.Value), DistanceNm = distance.Value,
-                    Label = Text(raw, "label", 100), SpreadDeg = Clamp(SimpleJson.Num(raw, "spreadDeg") ?? 11.25, 0, 90),
-                    TolerancePct = Clamp(SimpleJson.Num(raw, "tolerancePct") ?? 10, 0, 90),
+                    Label = Text(raw, "label", 100), SpreadDeg = Clamp(SimpleJson.Num(raw, "spreadDeg") ?? ChartGeometry.DefaultSpreadDeg, 0, 90),
+                    TolerancePct = Clamp(SimpleJson.Num(raw, "tolerancePct") ?? ChartGeometry.DefaultTolerancePct, 0, 90),
                     IslandId = string.IsNullOrEmpty(islandId) ? null : islandId, ShowIsland = SimpleJson.Bool(raw, "showIsland") ?? true,
                     BoatIds = BoatIdsFrom(SimpleJson.Arr(raw, "boatIds")),
                     AnchorKind = anchorId != null && (anchorKind == "feature" || anchorKind == "route" || anchorKind == "saved-point") ? anchorKind : null };
@@ -2082,15 +2082,15 @@ namespace ChartroomAtSea
         {
             // Both limits are checked before anything is added, so a failing call leaves the
             // comparisons unchanged.
-            if (Comparisons.Count >= 12)
-                throw new InvalidOperationException("A chart compares up to " + 12.ToString() + " routes.");
+            if (Comparisons.Count >= ChartComparison.MaxComparisons)
+                throw new InvalidOperationException("A chart compares up to " + ChartComparison.MaxComparisons.ToString() + " routes.");
             // The current count is passed as the new comparison's index.
             var comparison = ChartVoyage.ParseVoyageFile(json, fallbackName, Comparisons.Count);
             int total = comparison.Points.Count;
             foreach (var other in Comparisons) total += other.Points.Count;
             // The total counts the new voyage's points plus all existing comparisons', capped at
             // 200000.
-            if (total > 200000)
+            if (total > ChartComparison.MaxComparedPoints)
                 throw new InvalidOperationException("Too many comparison positions on one chart.");
             Comparisons.Add(comparison);
             return comparison;
@@ -2418,7 +2418,7 @@ namespace ChartroomAtSea
             {
                 var node = value as Dictionary<string, object>;
                 // Beyond 12 comparisons the rest are skipped.
-                if (node == null || Comparisons.Count >= 12) continue;
+                if (node == null || Comparisons.Count >= ChartComparison.MaxComparisons) continue;
                 // Each stored comparison is wrapped with format and version keys so
                 // ParseVoyageFile reads it like a voyage file.
                 var file = new Dictionary<string, object>(node) { ["format"] = "sailwind-voyage", ["version"] = 1 };

@@ -153,12 +153,12 @@ namespace ChartroomAtSea
         public string AnchorKind;
         public string AnchorId;
         /// <summary>
-        /// These defaults match ChartGeometry.DefaultSpreadDeg and DefaultTolerancePct.
+        /// The defaults are ChartGeometry.DefaultSpreadDeg and DefaultTolerancePct.
         /// InsideSearch treats the spread as a half-angle on each side of the bearing, so 11.25
         /// gives a 22.5° sector.
         /// </summary>
-        public double SpreadDeg = 11.25;
-        public double TolerancePct = 10.0;
+        public double SpreadDeg = ChartGeometry.DefaultSpreadDeg;
+        public double TolerancePct = ChartGeometry.DefaultTolerancePct;
         public string Label = "";
         public bool ShowIsland = true;
         public string[] BoatIds = new string[0];

@@ -766,7 +766,7 @@ internal sealed class ChartMode : MonoBehaviour
             // not, control falls to the HasField check, which rejects these field names, so
             // nothing changes.
             case "range" when item is ChartFeature style &&
-                              ChartGeometry.TryParseNumber(text, 0.1, 500, out var range):
+                              ChartGeometry.TryParseNumber(text, 0.1, ChartGeometry.MaxRangeNm, out var range):
                 chart.Record();
                 style.RangeNm = range;
                 return;
@@ -1111,7 +1111,7 @@ internal sealed class ChartMode : MonoBehaviour
             Lat = pressPoint.Lat, Lon = pressPoint.Lon, Bearing = bearing,
             DistanceNm = snappedNm == null ? Math.Max(1, Math.Round(ChartGeometry.DistanceNm(pressPoint, corner))) : Math.Round(snappedNm.Value * 10) / 10,
             SpreadDeg = step / 2,
-            TolerancePct = chart.Searches.Count > 0 ? chart.Searches[chart.Searches.Count - 1].TolerancePct : 10
+            TolerancePct = chart.Searches.Count > 0 ? chart.Searches[chart.Searches.Count - 1].TolerancePct : ChartGeometry.DefaultTolerancePct
         };
         Anchor(chart, search, pressAnchor);
         return search;
@@ -1132,7 +1132,7 @@ internal sealed class ChartMode : MonoBehaviour
         double raw = ChartGeometry.Bearing(pressPoint, new GeoPoint(lat, lon));
         // With Ctrl, bearing keeps 0.1° precision. Without it, bearing snaps to multiples of
         // 11.25°: a raw 100° gives 101.25°.
-        double bearing = free ? Math.Round(raw * 10) / 10 : Math.Round(raw / 11.25) * 11.25 % 360;
+        double bearing = free ? Math.Round(raw * 10) / 10 : Math.Round(raw / ChartGeometry.CompassStep) * ChartGeometry.CompassStep % 360;
         return new ChartWind { Lat = pressPoint.Lat, Lon = pressPoint.Lon, Bearing = bearing };
     }
 
@@ -1141,7 +1141,7 @@ internal sealed class ChartMode : MonoBehaviour
         var corner = chart.Snap(map, at.x, at.y, Ctrl, out _, out _);
         // Snapped distance is rounded to 0.1 nm and capped at 500. It can be 0, which Release
         // treats as no area.
-        return Math.Min(500, Math.Round(ChartGeometry.DistanceNm(pressPoint, corner) * 10) / 10);
+        return Math.Min(ChartGeometry.MaxRangeNm, Math.Round(ChartGeometry.DistanceNm(pressPoint, corner) * 10) / 10);
     }
 
     private void DragTo(ChartData chart, SheetRect map, Vector2 at)
@@ -1197,7 +1197,7 @@ internal sealed class ChartMode : MonoBehaviour
                     chart.ToWorld(map, at.x, at.y, out double lon, out double lat);
                     // Resize sets the radius to the pointer's distance from the centre, rounded to
                     // 0.1 nm and clamped to 0.1 to 500.
-                    feature.RangeNm = Math.Max(0.1, Math.Min(500, Math.Round(ChartGeometry.DistanceNm(feature.At, new GeoPoint(lat, lon)) * 10) / 10));
+                    feature.RangeNm = Math.Max(0.1, Math.Min(ChartGeometry.MaxRangeNm, Math.Round(ChartGeometry.DistanceNm(feature.At, new GeoPoint(lat, lon)) * 10) / 10));
                 }
                 break;
         }
@@ -1622,7 +1622,7 @@ internal sealed class ChartMode : MonoBehaviour
                 {
                     // At most 12 boats. Clicking a chosen boat removes it, and adding one turns
                     // the boats layer on.
-                    if (chosen.Count >= 12) return;
+                    if (chosen.Count >= BoatCatalog.MaxBoats) return;
                     chosen.Add(value);
                 }
                 chart.Record(); SetBoats(boatTarget, chosen.ToArray()); chart.Layers["boats"] = true; return;

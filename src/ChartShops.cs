@@ -30,10 +30,10 @@ namespace ChartroomAtSea
 
         public static void StockLoaded()
         {
-            // The lookup returns null unless the directory exists and has more than 43100 entries.
-            // In that case nothing is added on this load.
+            // The lookup returns null unless the directory exists and has more than
+            // ParchmentTemplate.ItemIndex entries. In that case nothing is added on this load.
             GameObject template = PrefabsDirectory.instance && PrefabsDirectory.instance.directory != null
-                && PrefabsDirectory.instance.directory.Length > 43100 ? PrefabsDirectory.instance.directory[43100] : null;
+                && PrefabsDirectory.instance.directory.Length > ParchmentTemplate.ItemIndex ? PrefabsDirectory.instance.directory[ParchmentTemplate.ItemIndex] : null;
             if (!template) return;
             // Transform.Find matches direct children by name only. A spawner anywhere deeper in
             // the scenery would not count as present.

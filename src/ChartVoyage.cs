@@ -654,7 +654,7 @@ namespace ChartroomAtSea
             if (version != 1) throw new FormatException("Unsupported voyage file version " + version + ".");
             var rawPoints = SimpleJson.Arr(json, "points");
             if (rawPoints == null || rawPoints.Count < 2) throw new FormatException("Voyage file has fewer than two positions.");
-            if (rawPoints.Count > 200000) throw new FormatException("Voyage file has too many positions.");
+            if (rawPoints.Count > ChartComparison.MaxComparedPoints) throw new FormatException("Voyage file has too many positions.");
             var points = new List<ChartTrackPoint>(rawPoints.Count);
             foreach (object raw in rawPoints)
             {

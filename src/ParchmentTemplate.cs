@@ -115,7 +115,7 @@ namespace ChartroomAtSea
                 if (tab) UnityEngine.Object.DestroyImmediate(tab.gameObject);
             }
             Transform surface = clone.transform.Find("Quad");
-            surface.name = "chart surface";
+            surface.name = ChartParchment.SurfaceName;
             // Width becomes SurfaceWidth, height takes the fixed value and depth keeps the
             // donor's.
             surface.localScale = new Vector3(SurfaceWidth, 0.70789057f, surface.localScale.z);

@@ -168,7 +168,7 @@ namespace ChartroomAtSea
                     // json stays null when there is no mod data or no entry under this key, and it
                     // is then passed to Load as null. Load returns an error description, or null
                     // when it succeeds.
-                    GameState.modData?.TryGetValue("Mellavex.ChartroomAtSea.v1", out json);
+                    GameState.modData?.TryGetValue(ChartStore.Key, out json);
                     string error = Store.Load(json);
                     if (error != null)
                         Log.LogError("Charts in this save could not be read (" + error +
