@@ -129,7 +129,7 @@ internal sealed class ChartArt : ChartItem {
     /// <summary>
     /// For example, Width 3 at zoom 60 with BaseZoom 30 gives 6, while fixed items ignore zoom.
     /// </summary>
-    public double Span(double zoom) { return Width * (Fixed ? 1.6923076923076923 : zoom / BaseZoom); }
+    public double Span(double zoom) { return Width * (Fixed ? ChartData.SheetPerScreen : zoom / BaseZoom); }
 
     /// <summary>
     /// Fixed artwork is placed at a fraction of the map rectangle, with ScreenY measured down from

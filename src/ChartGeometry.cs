@@ -39,7 +39,7 @@ namespace ChartroomAtSea
             // There is no latitude correction, so a degree of longitude counts as much as a degree
             // of latitude. A move of 3° lat and 4° lon is 5° in all, or 700 nm.
             double dLon = b.Lon - a.Lon, dLat = b.Lat - a.Lat;
-            return Math.Sqrt(dLon * dLon + dLat * dLat) * 140.0;
+            return Math.Sqrt(dLon * dLon + dLat * dLat) * ChartData.MilesPerDegree;
         }
 
         // Bearing in degrees clockwise from north (0) to east (90).
@@ -57,7 +57,7 @@ namespace ChartroomAtSea
             // This is the inverse of DistanceNm and Bearing. A bearing of 90 for 140 nm moves
             // longitude by +1 and latitude by about 0.
             double rad = bearing * Math.PI / 180.0;
-            double coef = nm / 140.0;
+            double coef = nm / ChartData.MilesPerDegree;
             return new GeoPoint(origin.Lat + Math.Cos(rad) * coef,
                                 origin.Lon + Math.Sin(rad) * coef);
         }

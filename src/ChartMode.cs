@@ -52,7 +52,7 @@ internal sealed class ChartMode : MonoBehaviour
     /// eraser reach, stroke sampling spacing, copy offset and the BaseZoom stored on art. Changing
     /// it shifts all of these together.
     /// </summary>
-    private const double SheetScale = 1.6923076923076923;
+    private const double SheetScale = ChartData.SheetPerScreen;
     /// <summary>
     /// The map table camera plus its parent, local pose and field of view as they were before
     /// opening. Begin saves them and End writes them back.
@@ -1037,7 +1037,7 @@ internal sealed class ChartMode : MonoBehaviour
         chart.ToSheet(map, area.Lon, area.Lat, out double originX, out double originY);
         // Ring radius in sheet pixels is RangeNm / 140 × Zoom. A point counts as on the ring when
         // its distance from the centre is within DragThreshold × SheetScale of that radius.
-        double ringPixels = area.RangeNm / 140 * chart.Zoom;
+        double ringPixels = area.RangeNm / ChartData.MilesPerDegree * chart.Zoom;
         return Math.Abs(Math.Sqrt((at.x - originX) * (at.x - originX) + (at.y - originY) * (at.y - originY)) - ringPixels) <= DragThreshold * SheetScale;
     }
 
@@ -1048,7 +1048,7 @@ internal sealed class ChartMode : MonoBehaviour
         // 14 × SheetScale pixels are skipped, so tiny rings do not capture presses.
         if (OnSelectedAreaEdge(chart, map, at)) return (ChartFeature)chart.PrimaryItem;
         for (int i = chart.Features.Count - 1; i >= 0; i--)
-            if (chart.Features[i].RangeNm / 140 * chart.Zoom > 14 * SheetScale &&
+            if (chart.Features[i].RangeNm / ChartData.MilesPerDegree * chart.Zoom > 14 * SheetScale &&
                 OnAreaEdge(chart, map, chart.Features[i], at)) return chart.Features[i];
         return null;
     }
@@ -1677,7 +1677,7 @@ internal sealed class ChartMode : MonoBehaviour
         if (!plane.Raycast(ray, out float along)) return false;
         var local = surface.InverseTransformPoint(ray.GetPoint(along));
         if (local.x < -0.5f || local.x > 0.5f || local.y < -0.5f || local.y > 0.5f) return false;
-        sheet = new Vector2((local.x + 0.5f) * 1536f, (local.y + 0.5f) * 1326f);
+        sheet = new Vector2((local.x + 0.5f) * SheetLayout.Width, (local.y + 0.5f) * SheetLayout.Height);
         return true;
     }
 

@@ -1054,7 +1054,7 @@ namespace ChartroomAtSea
         {
             // Matches the 1536 by 1326 sheet that Render draws in. Mipmaps are rebuilt
             // automatically after each render.
-            var target = new RenderTexture(1536, 1326, 16, RenderTextureFormat.ARGB32)
+            var target = new RenderTexture(SheetLayout.Width, SheetLayout.Height, 16, RenderTextureFormat.ARGB32)
             {
                 useMipMap = true, autoGenerateMips = true, antiAliasing = 1,
                 filterMode = FilterMode.Trilinear, anisoLevel = 4, wrapMode = TextureWrapMode.Clamp,
@@ -1191,7 +1191,7 @@ namespace ChartroomAtSea
             camera.cullingMask = 1 << MapLayer;
             camera.clearFlags = CameraClearFlags.SolidColor;
             camera.rect = new Rect(0, 0, 1, 1);
-            Aim(new SheetRect(0, 0, 1536, 1326));
+            Aim(new SheetRect(0, 0, SheetLayout.Width, SheetLayout.Height));
             camera.cullingMask = 0;
             // With the culling mask at zero this pass draws nothing. It only clears the whole
             // target to transparent.
@@ -1202,15 +1202,15 @@ namespace ChartroomAtSea
             // The viewport is the map's window as a fraction of the sheet. Example: a map at X 44
             // starts 44/1536 of the way across. Aim(map) makes each sheet unit inside it land on
             // the same pixel as in the full-sheet passes.
-            camera.rect = new Rect(map.X / 1536, map.Y / 1326,
-                map.W / 1536, map.H / 1326);
+            camera.rect = new Rect(map.X / SheetLayout.Width, map.Y / SheetLayout.Height,
+                map.W / SheetLayout.Width, map.H / SheetLayout.Height);
             Aim(map);
             camera.Render();
 
             // The interface pass keeps the map's pixels, because clearFlags is still Nothing.
             camera.cullingMask = 1 << UiLayer;
             camera.rect = new Rect(0, 0, 1, 1);
-            Aim(new SheetRect(0, 0, 1536, 1326));
+            Aim(new SheetRect(0, 0, SheetLayout.Width, SheetLayout.Height));
             camera.Render();
             camera.targetTexture = null;
         }
@@ -1691,7 +1691,7 @@ namespace ChartroomAtSea
             var centre = At(chart, map, area.Lon, area.Lat);
             // The range becomes a sheet radius by dividing by 140 and multiplying by zoom, the
             // same conversion DrawDr uses for SigmaNm.
-            float radius = (float)(area.RangeNm / 140 * chart.Zoom);
+            float radius = (float)(area.RangeNm / ChartData.MilesPerDegree * chart.Zoom);
             fills.Disc(centre, radius, Color(Ink.Wash));
             fills.Dashed(MeshBuilder.CirclePoints(centre, radius), true, 6 * S, 4 * S, (selected ? 2f : 1.4f) * S,
                 Color(selected ? Ink.Accent : Ink.Muted), View(map));
@@ -2083,7 +2083,7 @@ namespace ChartroomAtSea
             var at = At(chart, map, position.Lon, position.Lat);
             Color ink = Color(selected ? Ink.Accent : Ink.Text);
             fills.Dashed(new[] { At(chart, map, position.FromLon, position.FromLat), at }, false, 6 * S, 4 * S, 1.5f * S, ink, View(map));
-            float sigma = (float)(position.SigmaNm / 140 * chart.Zoom);
+            float sigma = (float)(position.SigmaNm / ChartData.MilesPerDegree * chart.Zoom);
             if (sigma >= 3 * S)
             {
                 fills.Disc(at, sigma, Color(Ink.Wash));

@@ -520,7 +520,7 @@ namespace ChartroomAtSea
             double dLat = b.Lat - a.Lat;
             // For example, 0.3 degrees of latitude and 0.4 of longitude make 0.5 degrees, or 70
             // nm; longitude is not scaled by latitude.
-            return Math.Sqrt(dLon * dLon + dLat * dLat) * 140.0;
+            return Math.Sqrt(dLon * dLon + dLat * dLat) * ChartData.MilesPerDegree;
         }
 
         // A break ends a drawn segment and counts none of its distance: a change of source, a new session,
@@ -1121,7 +1121,7 @@ namespace ChartroomAtSea
                 if (m.ApproxLat == null || m.ApproxLon == null || m.Decimals == null) continue;
                 // The radius is half the diagonal of a cell 10^-decimals degrees wide, at 140 nm a
                 // degree, rounded to 0.1 nm: 1 decimal gives 9.9 nm and 2 give 1.0 nm.
-                double half = Math.Round(Math.Pow(10.0, -m.Decimals.Value) / 2 * Math.Sqrt(2.0) * 140.0 * 10) / 10;
+                double half = Math.Round(Math.Pow(10.0, -m.Decimals.Value) / 2 * Math.Sqrt(2.0) * ChartData.MilesPerDegree * 10) / 10;
                 GeoPoint approx = new GeoPoint(m.ApproxLat.Value, m.ApproxLon.Value);
                 // An area with the same name centred within SameOriginNm counts as already
                 // charted.

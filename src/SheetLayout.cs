@@ -170,7 +170,7 @@ namespace ChartroomAtSea
         /// The menu bar spans the sheet inside the margins, with Y at 1326 − 44 − 58 = 1224. Panels
         /// and map end Gap below it, at BodyTop = 1208.
         /// </summary>
-        public static SheetRect Bar => new SheetRect(Margin, 1326f - Margin - BarHeight, 1536f - 2 * Margin, BarHeight);
+        public static SheetRect Bar => new SheetRect(Margin, Height - Margin - BarHeight, Width - 2 * Margin, BarHeight);
         static float BodyTop => Bar.Y - Gap;
         /// <summary>
         /// Left panel: starts at the margin, 420 wide, 1208 − 44 = 1164 tall, so its Top is 1208.
@@ -179,7 +179,7 @@ namespace ChartroomAtSea
         /// <summary>
         /// Right panel: X is 1536 − 44 − 300 = 1192, with the same height as the left panel.
         /// </summary>
-        public static SheetRect Right => new SheetRect(1536f - Margin - RightWidth, Margin, RightWidth, BodyTop - Margin);
+        public static SheetRect Right => new SheetRect(Width - Margin - RightWidth, Margin, RightWidth, BodyTop - Margin);
         /// <summary>
         /// The map fills whatever the open panels leave. With both panels open, left = 44 + 420 +
         /// 16 = 480 and right = 1192 − 16 = 1176, so the map is 696 wide. With both closed it runs
@@ -188,7 +188,7 @@ namespace ChartroomAtSea
         public static SheetRect Map(ChartData chart)
         {
             float left = chart.LeftOpen ? Left.Right + Gap : Margin;
-            float right = chart.RightOpen ? Right.X - Gap : 1536f - Margin;
+            float right = chart.RightOpen ? Right.X - Gap : Width - Margin;
             return new SheetRect(left, Margin, right - left, BodyTop - Margin);
         }
 
@@ -737,7 +737,7 @@ namespace ChartroomAtSea
             float height = options.Count * itemHeight + 12;
             // Kept inside the right margin: a 300 px list under a trigger at x = 1300 moves to
             // 1536 − 44 − 300 = 1192.
-            float left = Math.Min(trigger.Rect.X, 1536 - Margin - width);
+            float left = Math.Min(trigger.Rect.X, Width - Margin - width);
             // Opens below the trigger by default, at options × 46.8 + 12 tall. The five size
             // options give 246 px.
             float bottom = trigger.Rect.Y - 4 - height;
@@ -1990,7 +1990,7 @@ namespace ChartroomAtSea
             // nm.
             return Math.Sqrt(
                 (line.EndLon - line.Lon) * (line.EndLon - line.Lon) +
-                (line.EndLat - line.Lat) * (line.EndLat - line.Lat)) * 140d;
+                (line.EndLat - line.Lat) * (line.EndLat - line.Lat)) * ChartData.MilesPerDegree;
         }
 
         /// <summary>A measure line's bearing, clockwise from north in degrees.</summary>
