@@ -99,8 +99,7 @@ namespace ChartroomAtSea
                 Graphics.Blit(source, target); RenderTexture.active = target;
                 sized = new Texture2D(w, h, TextureFormat.RGBA32, false);
                 sized.ReadPixels(new Rect(0, 0, w, h), 0, 0);
-                var artAssetResult = ArtAsset.Read(ChartData.NewId("image"), Convert.ToBase64String(ImageConversion.EncodeToPNG(sized)));
-                return artAssetResult;
+                return ArtAsset.Read(ChartData.NewId("image"), Convert.ToBase64String(ImageConversion.EncodeToPNG(sized)));
             }
             finally
             {

@@ -32,7 +32,7 @@ internal sealed class ArtAsset {
         uint U32(int p) { return (uint)(b[p] | (b[p + 1] << 8) | (b[p + 2] << 16) | (b[p + 3] << 24)); }
         // Each side must be from 1 to 8192 and the area at most 16777216, so 8192 by 2048 passes
         // and 8192 by 2049 fails.
-        bool Fits(long w, long q) { return w > 0 && q > 0 && w <= 8192 && q <= 8192 && w * q <= 16777216; }
+        bool Fits(long w, long h) { return w > 0 && h > 0 && w <= 8192 && h <= 8192 && w * h <= 16777216; }
         if (b == null || b.Length < 10) return false;
         if (b[0] == 'G' && b[1] == 'I' && b[2] == 'F' && b[3] == '8' && (b[4] == '7' || b[4] == '9') && b[5] == 'a')
             return Fits(U16(6), U16(8));
@@ -46,10 +46,10 @@ internal sealed class ArtAsset {
             // refused.
             if (d == 12) return Fits(U16(18), U16(20));
             if (d < 40) return false;
-            int lp = (int)U32(18), h = (int)U32(22);
+            int w = (int)U32(18), h = (int)U32(22);
             // A negative height is allowed and its magnitude is used; int.MinValue is excluded
             // because Math.Abs throws on it.
-            return h != int.MinValue && Fits(lp, Math.Abs(h));
+            return h != int.MinValue && Fits(w, Math.Abs(h));
         }
         if (b.Length >= 25 && b[0] == 'R' && b[1] == 'I' && b[2] == 'F' && b[3] == 'F' && b[8] == 'W' && b[9] == 'E' && b[10] == 'B' && b[11] == 'P') {
             // Only the low 14 bits of each size field count, because the mask drops the top two

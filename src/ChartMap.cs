@@ -87,10 +87,10 @@ namespace ChartroomAtSea
             if (rootName == null || !rootName.StartsWith("terra incognita ", StringComparison.Ordinal))
                 return null;
             string name = rootName.Substring("terra incognita ".Length);
-            int word = name.IndexOf(' '), ID = name.LastIndexOf(" #", StringComparison.Ordinal);
+            int word = name.IndexOf(' '), number = name.LastIndexOf(" #", StringComparison.Ordinal);
             // The name needs a space after a non-empty first word, and a " #" at or after that
             // space.
-            if (word <= 0 || ID < word) return null;
+            if (word <= 0 || number < word) return null;
             string first = name.Substring(0, word), shown = "";
             for (int i = 0; i < first.Length; i++)
             {
@@ -101,7 +101,7 @@ namespace ChartroomAtSea
                 if (i > 0 && Char.IsUpper(first[i]) && Char.IsLower(first[i - 1])) shown += " ";
                 shown += first[i].ToString();
             }
-            return shown + name.Substring(ID);
+            return shown + name.Substring(number);
         }
 
         // The island's outline, hole for hole, turned by `yaw` degrees. The

@@ -765,10 +765,10 @@ internal sealed class ChartMode : MonoBehaviour
             // range: range 0.1 to 500, distance 0.1 to 100000, spread and tolerance 0 to 90. If
             // not, control falls to the HasField check, which rejects these field names, so
             // nothing changes.
-            case "range" when item is ChartFeature style &&
+            case "range" when item is ChartFeature feature &&
                               ChartGeometry.TryParseNumber(text, 0.1, ChartGeometry.MaxRangeNm, out var range):
                 chart.Record();
-                style.RangeNm = range;
+                feature.RangeNm = range;
                 return;
             case "bearing" when (item is ChartWind || item is ChartSearch) &&
                                 ChartGeometry.TryParseBearing(text, out var bearing):

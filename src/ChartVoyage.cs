@@ -228,8 +228,8 @@ namespace ChartroomAtSea
                         // The stored session keeps only these known header fields, each copied
                         // only when present.
                         var session = new Dictionary<string, object> { ["game"] = g };
-                        var vw = SimpleJson.Obj(obj, "world");
-                        if (vw != null) session["world"] = vw;
+                        var world = SimpleJson.Obj(obj, "world");
+                        if (world != null) session["world"] = world;
                         var plugins = SimpleJson.Arr(obj, "plugins");
                         if (plugins != null) session["plugins"] = plugins;
                         var climate = SimpleJson.Obj(obj, "climate");
@@ -241,11 +241,10 @@ namespace ChartroomAtSea
                         var keys = SimpleJson.Obj(obj, "keys");
                         if (keys != null) session["keys"] = keys;
                         result.Session = session;
-                        var vw2 = SimpleJson.Obj(obj, "world");
                         // vanilla follows the latest header. It is true only when the header's
                         // world object has kind "vanilla", so a header without a world makes it
                         // false, and ports and landfalls read afterwards carry this value.
-                        vanilla = vw2 != null && SimpleJson.Str(vw2, "kind", null) == "vanilla";
+                        vanilla = world != null && SimpleJson.Str(world, "kind", null) == "vanilla";
                         result.Climate = null; // the header's climate supersedes any earlier refresh
                         var sessionKeys = ReadKeys(SimpleJson.Obj(obj, "keys"));
                         if (sessionKeys != null) result.Keys = sessionKeys;
@@ -475,10 +474,10 @@ namespace ChartroomAtSea
                     // The recorded direction the wind comes from is turned into the direction it
                     // blows toward: from 270 gives 90, named E.
                     double? windTo = Finite(from) ? NormalizeDeg(from.Value + 180.0) : null;
-                    double? windKnots = SimpleJson.Num(obj, "knots");
+                    double? knots = SimpleJson.Num(obj, "knots");
                     double? courseDeg = SimpleJson.Num(obj, "course");
                     double? hull = SimpleJson.Num(obj, "hull");
-                    double? windLocalKnots = SimpleJson.Num(obj, "windKnots");
+                    double? windKnots = SimpleJson.Num(obj, "windKnots");
                     double? windSpeedMs = SimpleJson.Num(obj, "windSpeed");
                     var point = new ChartTrackPoint
                     {
@@ -486,11 +485,11 @@ namespace ChartroomAtSea
                         Lat = lat2.Value, Lon = lon2.Value,
                         Day = dayText, Time = time, T = t, Utc = utc,
                         WindDeg = windTo, Wind = windTo != null ? CompassPoint(windTo.Value) : "",
-                        WindKnots = Finite(windLocalKnots) && windLocalKnots.Value >= 0 ? windLocalKnots : null,
+                        WindKnots = Finite(windKnots) && windKnots.Value >= 0 ? windKnots : null,
                         WindSpeed = Finite(windSpeedMs) && windSpeedMs.Value >= 0 ? windSpeedMs : null,
                         Boat = Clean(SimpleJson.Str(obj, "boat", null), 60),
                         Course = Finite(courseDeg) ? NormalizeDeg(courseDeg.Value) : null,
-                        Knots = Finite(windKnots) && windKnots.Value >= 0 ? windKnots : null,
+                        Knots = Finite(knots) && knots.Value >= 0 ? knots : null,
                         Hull = Finite(hull) && hull.Value >= 0 && hull.Value <= 100 ? hull : null,
                         Event = Clean(SimpleJson.Str(obj, "event", null), 30),
                         MarkId = Clean(SimpleJson.Str(obj, "id", null), 40),
@@ -690,8 +689,7 @@ namespace ChartroomAtSea
             }
             if (points.Count < 2) throw new FormatException("Voyage file has fewer than two valid positions.");
             var visits = new List<ChartVisit>();
-            var cvisits = SimpleJson.Arr(json, "visits") ?? new List<object>();
-            foreach (object raw in cvisits)
+            foreach (object raw in SimpleJson.Arr(json, "visits") ?? new List<object>())
             {
                 var obj = raw as Dictionary<string, object>;
                 if (obj == null) continue;
@@ -707,8 +705,7 @@ namespace ChartroomAtSea
                 });
             }
             var notes = new List<ChartNote>();
-            var cnotes = SimpleJson.Arr(json, "notes") ?? new List<object>();
-            foreach (object raw in cnotes)
+            foreach (object raw in SimpleJson.Arr(json, "notes") ?? new List<object>())
             {
                 var obj = raw as Dictionary<string, object>;
                 if (obj == null) continue;

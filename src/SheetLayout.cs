@@ -1291,9 +1291,9 @@ namespace ChartroomAtSea
             if (point.Source == "voyage" && point.HasTime)
             {
                 // The button shows pressed when this point is already the comparison origin.
-                bool itIsTheOrigin = chart.CompareStartId == point.Id;
+                bool isOrigin = chart.CompareStartId == point.Id;
                 list.Add(Button(new SheetRect(x, top - ButtonHeight, w, ButtonHeight),
-                    itIsTheOrigin ? "Elapsed time starts here" : "Count elapsed time from here", "voyage-compare-start", itIsTheOrigin));
+                    isOrigin ? "Elapsed time starts here" : "Count elapsed time from here", "voyage-compare-start", isOrigin));
                 top -= ButtonHeight + 10f;
             }
             return top;
