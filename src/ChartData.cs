@@ -1492,7 +1492,7 @@ namespace ChartroomAtSea
             if (point.HasValue) { snapped = true; return point.Value; }
 
             // Following a drawn line leaves no anchor behind.
-            var hits = new System.Collections.Generic.List<KeyValuePair<double, double[]>>();
+            var hits = new List<KeyValuePair<double, double[]>>();
             foreach (var l in MagnetLines(map))
             {
                 double cx, cy; Closest(l, x, y, out cx, out cy);
@@ -1540,7 +1540,7 @@ namespace ChartroomAtSea
 
             // Positions along the ray, in sheet pixels: points by distance off it,
             // lines where the ray crosses them.
-            var hits = new System.Collections.Generic.List<double>();
+            var hits = new List<double>();
             foreach (var entry in MagnetPoints())
             {
                 double px, py;
@@ -1952,7 +1952,7 @@ namespace ChartroomAtSea
             return chart;
         }
 
-        public System.Collections.Generic.Dictionary<string, object> ToJson()
+        public Dictionary<string, object> ToJson()
         {
             // Layers are copied into a dictionary of plain objects for the JSON writer.
             var layers = new Dictionary<string, object>();

@@ -76,10 +76,10 @@ namespace ChartroomAtSea
 
         // Maps an island number to its offset on the chart; null leaves the
         // island out. By default nothing is offset.
-        public static System.Func<int, GeoPoint?> ScrambledOffset =
+        public static Func<int, GeoPoint?> ScrambledOffset =
             delegate { return new GeoPoint(0, 0); };
 
-        public static System.Func<List<TerraRoot>> TerraRoots = delegate { return new List<TerraRoot>(); };
+        public static Func<List<TerraRoot>> TerraRoots = delegate { return new List<TerraRoot>(); };
 
         public static string TerraName(string rootName)
         {
@@ -145,7 +145,7 @@ namespace ChartroomAtSea
             if (!Enabled) return result;
 
             // Islands that a shown feature already outlines are left out.
-            var covered = new System.Collections.Generic.HashSet<string>();
+            var covered = new HashSet<string>();
             foreach (ChartFeature feature in chart.Features)
                 if (chart.Shown(feature))
                 {

@@ -47,7 +47,7 @@ namespace ChartroomAtSea
         // Labels share the page; where they would print over one another the
         // less important ones are left off. Selected labels come first, then
         // names and faint labels by rank.
-        public static System.Collections.Generic.HashSet<string> VisibleLabels(List<Label> labels)
+        public static HashSet<string> VisibleLabels(List<Label> labels)
         {
             // Builds the priority order as a series of passes, and each label falls into at most
             // one pass. Example: a selected faint label goes in the first pass, while an
@@ -72,7 +72,7 @@ namespace ChartroomAtSea
             // label kept so far. An earlier label therefore always wins a collision, and a dropped
             // label never blocks a later one.
             var kept = new List<Label>();
-            var shown = new System.Collections.Generic.HashSet<string>();
+            var shown = new HashSet<string>();
             foreach (var label in ordered)
             {
                 // Two boxes collide when their horizontal overlap exceeds Gap (16) and their
@@ -142,7 +142,7 @@ namespace ChartroomAtSea
         // Text widths come from the renderer's measure when it sets one; the
         // estimate below is the fallback. Per-letter widths are cached and
         // dropped when the measure changes.
-        public static System.Func<string, float, float> MeasureText
+        public static Func<string, float, float> MeasureText
         {
             get { return measureText; }
             // Replacing the measure empties the per-letter cache, because cached widths came from
@@ -152,9 +152,9 @@ namespace ChartroomAtSea
         /// <summary>
         /// Default estimate: 10 characters at size 30 measure 10 × 30 × 0.46 = 138 px.
         /// </summary>
-        static System.Func<string, float, float> measureText = (text, size) => text.Length * size * CharWidth;
-        static readonly System.Collections.Generic.Dictionary<char, float> letterWidths =
-            new System.Collections.Generic.Dictionary<char, float>();
+        static Func<string, float, float> measureText = (text, size) => text.Length * size * CharWidth;
+        static readonly Dictionary<char, float> letterWidths =
+            new Dictionary<char, float>();
         /// <summary>
         /// Each character is measured once at size 1 and scaled linearly, so a character measuring
         /// 0.6 at size 1 counts 18 px at size 30. Widths are summed per letter, so pairs of letters
@@ -319,7 +319,7 @@ namespace ChartroomAtSea
             var entries = new List<SheetElement>();
             // Subordinate entries are remembered by element identity, so the placement loop can
             // indent them.
-            var subEntries = new System.Collections.Generic.HashSet<SheetElement>();
+            var subEntries = new HashSet<SheetElement>();
             // Each layer entry is a check whose action is "layer:" plus the key, ticked from
             // chart.Layer(key). The sub flag marks it as belonging to the entry above.
             void layer(string label, string key, bool sub = false)
@@ -644,12 +644,12 @@ namespace ChartroomAtSea
 
         // The options of the open dropdown, as pairs of label and action, and the
         // value to show as its current choice.
-        static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> DropdownOptions(
+        static List<KeyValuePair<string, string>> DropdownOptions(
             ChartData chart, ChartUiState ui, out string current)
         {
             // Each option pairs a label with the action it sends. current is set to the action of
             // the item's present value and is later compared exactly to tick one entry.
-            var options = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>();
+            var options = new List<KeyValuePair<string, string>>();
             current = null;
             var item = chart.PrimaryItem;
             switch (ui.OpenDropdown)
@@ -658,14 +658,14 @@ namespace ChartroomAtSea
                     // A rough area ticks the area option, and anything else, including a
                     // non-feature, ticks location.
                     current = item is ChartFeature kind && kind.IsArea ? "set-type:area" : "set-type:location";
-                    options.Add(new System.Collections.Generic.KeyValuePair<string, string>("Location", "set-type:location"));
-                    options.Add(new System.Collections.Generic.KeyValuePair<string, string>("Rough area", "set-type:area"));
+                    options.Add(new KeyValuePair<string, string>("Location", "set-type:location"));
+                    options.Add(new KeyValuePair<string, string>("Rough area", "set-type:area"));
                     break;
                 case "size":
                     // An unset size gives "set-size:", which matches the first option, Default.
                     current = "set-size:" + ((item as ChartFeature)?.Size ?? (item as ChartNote)?.Size ?? "");
                     foreach (var size in new[] { "", "tiny", "small", "normal", "large" })
-                        options.Add(new System.Collections.Generic.KeyValuePair<string, string>(SizeLabel(size.Length == 0 ? null : size), "set-size:" + size));
+                        options.Add(new KeyValuePair<string, string>(SizeLabel(size.Length == 0 ? null : size), "set-size:" + size));
                     break;
                 case "icon":
                 case "note-icon":
@@ -675,7 +675,7 @@ namespace ChartroomAtSea
                     // With no feature found, current is just "set-icon:".
                     current = "set-icon:" + feature?.Icon;
                     foreach (var icon in ChartIcons.Ids)
-                        options.Add(new System.Collections.Generic.KeyValuePair<string, string>(ChartIcons.Label(icon), "set-icon:" + icon));
+                        options.Add(new KeyValuePair<string, string>(ChartIcons.Label(icon), "set-icon:" + icon));
                     break;
                 case "note-color":
                 case "popout-color":
@@ -685,15 +685,15 @@ namespace ChartroomAtSea
                     current = "set-color:" + note?.Color;
                     // Plain sends an empty colour. A note whose Color is null gives current
                     // "set-color:", so Plain shows as chosen.
-                    options.Add(new System.Collections.Generic.KeyValuePair<string, string>("Plain", "set-color:"));
+                    options.Add(new KeyValuePair<string, string>("Plain", "set-color:"));
                     foreach (var color in ChartData.Colors)
-                        options.Add(new System.Collections.Generic.KeyValuePair<string, string>(ColorLabel(color), "set-color:" + color));
+                        options.Add(new KeyValuePair<string, string>(ColorLabel(color), "set-color:" + color));
                     break;
                 case "line-color":
                     // Chart lines have no plain option, only the chart's colours.
                     current = "set-color:" + ((item as ChartLine)?.Color);
                     foreach (var color in ChartData.Colors)
-                        options.Add(new System.Collections.Generic.KeyValuePair<string, string>(ColorLabel(color), "set-color:" + color));
+                        options.Add(new KeyValuePair<string, string>(ColorLabel(color), "set-color:" + color));
                     break;
             }
             // An unknown dropdown gives an empty list, and DropdownPopout then closes it.
@@ -831,7 +831,7 @@ namespace ChartroomAtSea
         static float IslandAndBoats(List<SheetElement> list, ChartData chart, ChartItem item, IslandCatalog.Island island, string[] boatIds, bool showIsland, float x, float top, float w)
         {
             float half = (w - 14f) / 2f;
-            var names = new System.Collections.Generic.List<string>();
+            var names = new List<string>();
             // Unknown boat ids are skipped, so the button label counts only boats found in the
             // catalogue.
             foreach (var marking in boatIds)
@@ -905,7 +905,7 @@ namespace ChartroomAtSea
             // If the point is not in that list, IndexOf gives −1. The header then reads "Waypoint
             // 0 of n" and neither leg is added.
             int index = points.IndexOf(point);
-            var info = new System.Collections.Generic.List<string> { "Waypoint " + (index + 1) + " of " + points.Count };
+            var info = new List<string> { "Waypoint " + (index + 1) + " of " + points.Count };
             // Example: the third waypoint (index 2) shows the leg from waypoint 2 and, if it is
             // not last, the leg to waypoint 4.
             if (index > 0) info.Add("From waypoint " + index + ": " + LegText(points[index - 1].At, point.At));
@@ -921,7 +921,7 @@ namespace ChartroomAtSea
         /// bearing with its compass point.
         /// </summary>
         static string LegText(GeoPoint a, GeoPoint b) { return FormatNm(ChartGeometry.DistanceNm(a, b)) + " nm · " + FormatBearing(ChartGeometry.Bearing(a, b)); }
-        static System.Collections.Generic.List<GeoPoint> PointsOf(System.Collections.Generic.List<ChartRoutePoint> points) { return points.ConvertAll(p => p.At); }
+        static List<GeoPoint> PointsOf(List<ChartRoutePoint> points) { return points.ConvertAll(p => p.At); }
 
         static float SavedRouteInspector(List<SheetElement> list, ChartData chart, ChartUiState ui, ChartSavedRoute route, float x, float top, float w)
         {
@@ -1212,7 +1212,7 @@ namespace ChartroomAtSea
             top = LabelledField(list, ui, x, top, w, "Name", "name", position.Label, "Optional");
             // Distance is speed × hours, so 6 kn for 2.5 h gives 15 nm. An empty FromLabel reads
             // as "the start".
-            var lines = new System.Collections.Generic.List<string>
+            var lines = new List<string>
             {
                 FormatBearing(position.Course) + " at " + FormatNumber(position.SpeedKn) + " kn for " + FormatDuration(position.Hours),
                 FormatNm(position.SpeedKn * position.Hours) + " nm from " + (position.FromLabel.Length > 0 ? position.FromLabel : "the start"),
@@ -1265,7 +1265,7 @@ namespace ChartroomAtSea
             string kind = point.Source == "manual" ? "Manual position" : point.IsManual ? "Recorded mark" : "Recorded position";
             top = InspectorHeading(list, chart, x, top, w, "Track", kind, point.Locked);
             // Three decimals with hemisphere letters, where zero counts as north and east.
-            var lines = new System.Collections.Generic.List<string> {
+            var lines = new List<string> {
                 Math.Abs(point.Lat).ToString("0.000", CultureInfo.InvariantCulture) + "° " + (point.Lat < 0 ? "S" : "N") + " · "
                 + Math.Abs(point.Lon).ToString("0.000", CultureInfo.InvariantCulture) + "° " + (point.Lon < 0 ? "W" : "E")
             };
@@ -1303,7 +1303,7 @@ namespace ChartroomAtSea
         {
             // The fix's Tool string serves as its title. Fixes cannot be locked.
             top = InspectorHeading(list, chart, x, top, w, "Navigator fix", fix.Tool, false, lockable: false);
-            var lines = new System.Collections.Generic.List<string>();
+            var lines = new List<string>();
             // Only the coordinates the fix has are shown.
             if (fix.HasLat) lines.Add("Latitude: " + Math.Abs(fix.FixLat.Value).ToString("0.00", CultureInfo.InvariantCulture) + "° " + (fix.FixLat.Value < 0 ? "S" : "N"));
             if (fix.HasLon) lines.Add("Longitude: " + Math.Abs(fix.FixLon.Value).ToString("0.00", CultureInfo.InvariantCulture) + "° " + (fix.FixLon.Value < 0 ? "W" : "E"));
@@ -1504,9 +1504,9 @@ namespace ChartroomAtSea
         }
 
         /// <summary>Every chart item that appears in the Items panel, in one stable order.</summary>
-        public static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> ChartItems(ChartData chart, ChartUiState ui)
+        public static List<KeyValuePair<string, string>> ChartItems(ChartData chart, ChartUiState ui)
         {
-            var items = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>();
+            var items = new List<KeyValuePair<string, string>>();
             // The search is trimmed and matched as a case-insensitive substring of the displayed
             // name.
             string search = ui.ItemsSearch.Trim();
@@ -1517,13 +1517,13 @@ namespace ChartroomAtSea
                 if (ui.ItemsFilter != "all" && !(item is ChartArt art && art.Layer == ui.ItemsFilter)) continue;
                 string name = ItemName(chart, item);
                 if (search.Length == 0 || name.IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0)
-                    items.Add(new System.Collections.Generic.KeyValuePair<string, string>(item.Id, name));
+                    items.Add(new KeyValuePair<string, string>(item.Id, name));
             }
             return items;
         }
 
         /// <summary>What the Items panel lists: every chart item except saved-route waypoints and the condition marks the recorder adds to the track.</summary>
-        static System.Collections.Generic.IEnumerable<ChartItem> ListedItems(ChartData chart)
+        static IEnumerable<ChartItem> ListedItems(ChartData chart)
         {
             foreach (var item in chart.AllItems())
             {
@@ -1549,7 +1549,7 @@ namespace ChartroomAtSea
             var right = Right;
             list.Add(new SheetElement { Kind = SheetElement.Kinds.Fill, Rect = right, Ink = Ink.Wash });
             float x = right.X + 18, w = right.W - 36, top = right.Top - Gap;
-            var listed = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>(ChartItems(chart, ui));
+            var listed = new List<KeyValuePair<string, string>>(ChartItems(chart, ui));
             // The header count is every listed item, before search and filter apply.
             int total = 0;
             foreach (var item in ListedItems(chart)) total++;
@@ -1636,9 +1636,9 @@ namespace ChartroomAtSea
             return new SheetRect(box.X + 20, box.Y + 20 + ButtonHeight + 14, box.W - TitleText, box.H - LibraryHeader - ButtonHeight - 34);
         }
 
-        public static System.Collections.Generic.List<IslandCatalog.Island> LibraryIslands(ChartUiState ui)
+        public static List<IslandCatalog.Island> LibraryIslands(ChartUiState ui)
         {
-            var list = new System.Collections.Generic.List<IslandCatalog.Island>();
+            var list = new List<IslandCatalog.Island>();
             string search = ui.LibrarySearch.Trim();
             foreach (var island in IslandCatalog.All)
             {
@@ -1654,9 +1654,9 @@ namespace ChartroomAtSea
         }
 
         /// <summary>The regions the library can be narrowed to, in catalogue order.</summary>
-        public static System.Collections.Generic.List<string> Regions()
+        public static List<string> Regions()
         {
-            var regions = new System.Collections.Generic.List<string>();
+            var regions = new List<string>();
             // Regions appear in first-seen catalogue order, without duplicates.
             foreach (var island in IslandCatalog.All) if (!regions.Contains(island.Group)) regions.Add(island.Group);
             return regions;
@@ -1731,9 +1731,9 @@ namespace ChartroomAtSea
             return new SheetRect(box.X + 20, box.Y + 20 + ButtonHeight + 14, box.W - TitleText, box.H - BoatHeader - ButtonHeight - 34);
         }
 
-        public static System.Collections.Generic.List<BoatCatalog.Boat> LibraryBoats(ChartUiState ui)
+        public static List<BoatCatalog.Boat> LibraryBoats(ChartUiState ui)
         {
-            var list = new System.Collections.Generic.List<BoatCatalog.Boat>();
+            var list = new List<BoatCatalog.Boat>();
             string search = ui.BoatSearch.Trim();
             foreach (var boat in BoatCatalog.All)
             {
@@ -1910,16 +1910,16 @@ namespace ChartroomAtSea
             if (!chart.Layer("trackKey") || ui.LibraryOpen || ui.BoatsOpen || ui.CompareOpen) return;
             var map = Map(chart);
             // Fixed swatch colour codes paired with their labels. These three always come first.
-            var rows = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>
+            var rows = new List<KeyValuePair<string, string>>
             {
-                new System.Collections.Generic.KeyValuePair<string, string>("#2a5b84", "Recorded track"),
-                new System.Collections.Generic.KeyValuePair<string, string>("#b55127", "Manual mark"),
-                new System.Collections.Generic.KeyValuePair<string, string>("#5e438a", "Navigator fix"),
+                new KeyValuePair<string, string>("#2a5b84", "Recorded track"),
+                new KeyValuePair<string, string>("#b55127", "Manual mark"),
+                new KeyValuePair<string, string>("#5e438a", "Navigator fix"),
             };
             // At most 8 rows: the three fixed rows plus up to five shown comparisons.
             foreach (var comparison in chart.Comparisons)
                 if (comparison.Shown && rows.Count < 8)
-                    rows.Add(new System.Collections.Generic.KeyValuePair<string, string>(comparison.Color, comparison.Name));
+                    rows.Add(new KeyValuePair<string, string>(comparison.Color, comparison.Name));
 
             // Height is rows × 34 + 54, so the three fixed rows alone make it 156 px.
             float width = 310f, rowHeight = 34f, height = rows.Count * rowHeight + 54f;
@@ -2065,9 +2065,9 @@ namespace ChartroomAtSea
         }
 
         /// <summary>A line of text, wrapped at whole words so it never overflows.</summary>
-        public static System.Collections.Generic.List<string> Wrap(string text, float width, float size)
+        public static List<string> Wrap(string text, float width, float size)
         {
-            var lines = new System.Collections.Generic.List<string>();
+            var lines = new List<string>();
             // Each newline starts a new paragraph, and an empty paragraph still yields one empty
             // line.
             foreach (var paragraph in text.Split('\n'))
